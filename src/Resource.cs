@@ -1,0 +1,5 @@
+namespace Torlerel.Platform.Android.Provider;
+
+public partial class Resource : _Microsoft.Android.Resource.Designer.Resource
+{
+}
