@@ -1,5 +1,4 @@
 using System;
-using GalveLio.Torlerel;
 using SkiaSharp;
 
 namespace Torlerel.Platform.Android.Provider;

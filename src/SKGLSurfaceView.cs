@@ -7,8 +7,6 @@ using Android.Util;
 using Android.Views;
 using Android.Views.InputMethods;
 
-using GalveLio.Framework;
-using GalveLio.Torlerel;
 
 using Java.Lang;
 

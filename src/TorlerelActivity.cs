@@ -1,7 +1,4 @@
 using System;
-using GalveLio.Framework;
-using GalveLio.Torlerel;
-using GalveLio.Torlerel.Common;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Torlerel.Platform.Android.Provider;
@@ -186,7 +183,7 @@ public abstract class TorlerelActivity : global::Android.App.Activity
         _glView?.Dispose();
         _glView = null;
 
-        (_virtualWindow?.Host as VirtualWindowHostProvider)?.CancelAsyncDrawed();
+        (_virtualWindow?.Host as VirtualWindowHostProvider)?.ReleaseSurface();
 
         base.OnDestroy();
     }

@@ -88,7 +88,7 @@ public class VirtualToolTipsProvider : IToolTipsProvider, IDisposable
         // Menus of any other provider type are ignored.
         if (parentMenu is VirtualMenuProvider core)
         {
-            _windowRef = core.GetRootWindow();
+            _windowRef = core.GetAppWindow();
             ShowTips(_windowRef, x, y);
         }
     }

@@ -7,7 +7,6 @@ using Android.Views.InputMethods;
 using Microsoft.Extensions.DependencyInjection;
 using Torlerel.Drawing;
 using Torlerel.Events;
-using Torlerel.Extensions;
 using SkiaSharp;
 using System.Drawing;
 using System.Runtime.CompilerServices;
@@ -144,10 +143,10 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
             this.androidWindow = Unsafe.As<Activity>(device) ??
                                 throw new Exception("decive is null");
             androidSurfaceView = new SKGLSurfaceView(androidWindow);
-            androidSurfaceView.BindService(invokeService);
+            androidSurfaceView.AssociateRendererOnVirtualSystem(invokeService);
             destroying = false;
             GpuBackend = androidSurfaceView.GpuBackend;
-            androidSurfaceView.BindCallback(() =>
+            androidSurfaceView.SetRenderCallbacks(() =>
             {
                 OnGraphicsCreate();
                 Created?.Invoke(this, EventArgs.Empty);
@@ -166,7 +165,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
             });
             if (windowManager is VirtualWindowManager vWin)
             {
-                vWin.BindRequestRenderCallback(RequestRender);
+                vWin.SetFrameRenderHandler(RequestRender);
             }
             // Keeping the EGL context across pause avoids recreating it on resume. That keeps
             // lastContext valid so graphics are not rebuilt.
@@ -207,7 +206,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
     }
     void OnGraphicsCreate()
     {
-        var id = androidSurfaceView?.Id() ?? 0;
+        var id = androidSurfaceView?.SurfaceGeneration ?? 0;
         // The graphics object is rebuilt only when there is none yet or the surface's context id
         // has changed. This runs on every frame, so without the check each frame would allocate a
         // new Graphics.
@@ -216,7 +215,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
         graphics = new Graphics(backend.CreateGraphics(GpuBackend));
         // The id is read again rather than reusing id, so a surface that appeared during
         // CreateGraphics is recorded. If the surface is gone, the earlier value is kept.
-        lastContext = androidSurfaceView?.Id() ?? id;
+        lastContext = androidSurfaceView?.SurfaceGeneration ?? id;
         renderEventArgs = new RenderEventArgs(graphics);
     }
 
@@ -304,7 +303,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
         // Once set, this flag turns HandlePhysicalSizeChanged into report-only mode. Only
         // SetContentScale can change the scale after that.
         hasExplicitScale = true;     // 缩放倍数已定值，之后不再随控件更新/旋转大小
-        androidSurfaceView?.SetInitialTextureSize(scale);
+        androidSurfaceView?.SetGlobalUIScale(scale);
     }
 
     public void SetLogicalSize(int width, int height)
@@ -501,7 +500,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
         if (imm == null) return;
         if (show)
         {
-            androidSurfaceView?.SetInputTypeFlags(GetVirtualInputTypes(type));
+            androidSurfaceView?.SetVirtualInputType(GetVirtualInputTypes(type));
             androidSurfaceView?.RequestFocus();
             imm.RestartInput(androidSurfaceView);
             imm.ShowSoftInput(androidSurfaceView, ShowFlags.Implicit);
