@@ -1,0 +1,92 @@
+using SkiaSharp;
+using Torlerel.Platform;
+using Torlerel.Platform.Android.Provider;
+
+namespace Torlerel.Tests;
+
+// Jobs that need neither the GL device nor the start.
+public class CoreTests
+{
+    private static Window NewWindow(VirtualWindowManager manager) =>
+        new(new VirtualWindowHostProvider(new TorlerelAppConfig(), manager, new InvokeService(), new SkiaBackend()), manager);
+
+    [Fact]
+    public void WindowStackKeepsMainWindowBelowAndEachWindowOnce()
+    {
+        var manager = new VirtualWindowManager();
+        Assert.Null(manager.TopWindow());
+        Window main = NewWindow(manager), first = NewWindow(manager), second = NewWindow(manager);
+
+        manager.Add(first, false);
+        manager.Add(main, true);
+        manager.Add(first, false);
+        Assert.Same(first, manager.TopWindow());
+
+        manager.ActivateWindow(second);
+        Assert.Same(second, manager.TopWindow());
+        manager.ActivateWindow(first);
+        Assert.Same(first, manager.TopWindow());
+
+        manager.CloseWindow(first);
+        Assert.Same(second, manager.TopWindow());
+        manager.Delete(second);
+        Assert.Same(main, manager.TopWindow());
+        manager.CloseWindow(main);
+        Assert.Null(manager.TopWindow());
+    }
+
+    [Fact]
+    public void WindowStackRendersThroughTheHostsHandler()
+    {
+        var manager = new VirtualWindowManager();
+        manager.RenderWindow();
+        var frames = 0;
+        manager.SetFrameRenderHandler(() => frames++);
+        manager.RenderWindow();
+        manager.ProcessFrameEvents();
+        Assert.Equal(2, frames);
+    }
+
+    [Fact]
+    public void OffscreenBackendBeforeAnyDeviceDrawsOnCpuSurfaces()
+    {
+        var host = new VirtualWindowHostProvider(new TorlerelAppConfig(), new VirtualWindowManager(), new InvokeService(), new SkiaBackend());
+        var backend = host.GpuBackend;
+        Assert.Null(backend.GetGRContext());
+
+        using var surface = backend.CreateOffScreenSurface(30, 20)!;
+        surface.Canvas.Clear(SKColors.Red);
+        using var pixels = surface.PeekPixels();
+        Assert.Equal((30, 20, SKColorType.Rgba8888), (pixels.Width, pixels.Height, pixels.ColorType));
+        Assert.Equal(SKColors.Red, pixels.GetPixelColor(29, 19));
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => backend.CreateOffScreenSurface(0, 20));
+        Assert.Throws<ArgumentOutOfRangeException>(() => backend.CreateOffScreenSurface(30, -1));
+    }
+
+    [Fact]
+    public void LoggerWritesDailyFileFromMinLevelAndFlushesOnDispose()
+    {
+        var file = Path.Combine(Android.App.Application.Context.FilesDir!.AbsolutePath, "logs", $"Torlerel_{DateTime.Now:yyyyMMdd}.log");
+        var mark = Guid.NewGuid().ToString("N");
+        var logger = new AndroidLogger(new TorlerelAppConfig { FileLogMinLevel = TorlerelLogLevel.Info });
+        ITorlerelLogger log = logger;
+
+        log.Debug(TorlerelLogModule.Platforms, $"{mark} debug");
+        log.Info(TorlerelLogModule.Platforms, $"{mark} info");
+        log.Error(TorlerelLogModule.Platforms, $"{mark} error", new InvalidOperationException("broken pipe"));
+        Assert.DoesNotContain(mark, Read(file));
+
+        logger.Dispose();
+        var text = Read(file);
+        Assert.DoesNotContain($"{mark} debug", text);
+        Assert.Contains($"[INFO][Platforms] {mark} info", text);
+        Assert.Contains($"[ERROR][Platforms] {mark} error\nSystem.InvalidOperationException: broken pipe", text);
+    }
+
+    internal static string Read(string file)
+    {
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
+    }
+}
