@@ -1,4 +1,5 @@
 using SkiaSharp;
+using Torlerel.Events;
 using Torlerel.Platform;
 using Torlerel.Platform.Android.Provider;
 
@@ -62,6 +63,24 @@ public class CoreTests
 
         Assert.Throws<ArgumentOutOfRangeException>(() => backend.CreateOffScreenSurface(0, 20));
         Assert.Throws<ArgumentOutOfRangeException>(() => backend.CreateOffScreenSurface(30, -1));
+    }
+
+    [Fact]
+    public void FirstScaleWaitsForLogicalSizeAndIgnoresNonPositiveValues()
+    {
+        var host = new VirtualWindowHostProvider(new TorlerelAppConfig(), new VirtualWindowManager(), new InvokeService(), new SkiaBackend());
+        var reported = new List<ContentScaleChangedEventArgs>();
+        host.ContentScaleChanged += (_, e) => reported.Add(e);
+        host.HandlePhysicalSizeChanged(300, 500);
+        host.SetLogicalSize(240, 400);
+        host.HandlePhysicalSizeChanged(0, 500);
+        host.SetContentScale(0);
+        Assert.Empty(reported);
+
+        // min(300/240, 500/400) = 1.25 is raised to 2.
+        host.HandlePhysicalSizeChanged(300, 500);
+        host.SetContentScale(1.5f);
+        Assert.Equal([new(2, 300, 500), new(1.5f, 300, 500)], reported);
     }
 
     [Fact]
