@@ -97,6 +97,7 @@ public class StartTests : AppTestBase
         Host.RenderWindow();
         AndroidSystem.WaitForFrames();
         Assert.Equal(0, frames);
+        // Resume's own request and the activity's RenderWindow may be drawn as one frame or two.
         AndroidSystem.Resume();
         Assert.InRange(frames, 1, 2);
         Assert.Single(Events("Created"));

@@ -113,11 +113,14 @@ public class WindowJobTests : AppTestBase
     public void MenuTakesInputInsideItAndTheWindowOutside()
     {
         Launch();
-        var menu = (IMenuProvider)TorlerelApp.Host!.Services.GetRequiredService<IMenuProvider>();
+        var menu = (VirtualMenuProvider)TorlerelApp.Host!.Services.GetRequiredService<IMenuProvider>();
         var received = new List<object>();
+        menu.MouseEnter += (_, _) => received.Add("enter");
+        menu.MouseLeave += (_, _) => received.Add("leave");
+        menu.MouseMove += (_, e) => received.Add(e);
         menu.Click += (_, e) => received.Add(e);
-        ((VirtualMenuProvider)menu).PointerMove += (_, e) => received.Add(e);
-        ((VirtualMenuProvider)menu).PointerUp += (_, e) => received.Add(e);
+        menu.PointerMove += (_, e) => received.Add(e);
+        menu.PointerUp += (_, e) => received.Add(e);
         menu.Render += (_, e) => e.Graphics.Canvas!.Clear(SKColors.Red);
         menu.ShowMenu(Window, 20, 40);
         menu.Size = new Size(80, 60);
@@ -131,10 +134,8 @@ public class WindowJobTests : AppTestBase
         Touch(Up, 300, 600);
         PointerInputData Moved(PointerUpdateKind kind, bool primary, long time) =>
             new(PointerDeviceType.Touch, kind, 0, 30, 52, 1, 0, 0, 0, MouseButton.None, primary, false, false, false, time);
-        Assert.Equal([
-            Moved(PointerUpdateKind.Other, true, 20), Moved(PointerUpdateKind.Released, false, 30),
-            new MouseEventArgs(30, 52, MouseButton.Left, false, false, false) { IsSynthesized = true }
-        ], received.Take(2).Concat(received.OfType<MouseEventArgs>()));
+        var tap = new MouseEventArgs(30, 52, MouseButton.Left, false, false, false) { IsSynthesized = true };
+        Assert.Equal([Moved(PointerUpdateKind.Other, true, 20), Moved(PointerUpdateKind.Released, false, 30), "enter", tap, tap, "leave"], received);
         Assert.Equal(new MouseEventArgs(150, 300, MouseButton.Left, false, false, false) { IsSynthesized = true },
             Window.Received.Skip(start).Single(e => e.Name == "Click").Args);
 
