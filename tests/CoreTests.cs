@@ -8,8 +8,10 @@ namespace Torlerel.Tests;
 // Jobs that need neither the GL device nor the start.
 public class CoreTests
 {
-    private static Window NewWindow(VirtualWindowManager manager) =>
-        new(new VirtualWindowHostProvider(new TorlerelAppConfig(), manager, new InvokeService(), new SkiaBackend()), manager);
+    private static VirtualWindowHostProvider NewHost(VirtualWindowManager manager) =>
+        new(new TorlerelAppConfig(), manager, new InvokeService(), new SkiaBackend());
+
+    private static Window NewWindow(VirtualWindowManager manager) => new(NewHost(manager), manager);
 
     [Fact]
     public void WindowStackKeepsMainWindowBelowAndEachWindowOnce()
@@ -51,7 +53,7 @@ public class CoreTests
     [Fact]
     public void OffscreenBackendBeforeAnyDeviceDrawsOnCpuSurfaces()
     {
-        var host = new VirtualWindowHostProvider(new TorlerelAppConfig(), new VirtualWindowManager(), new InvokeService(), new SkiaBackend());
+        var host = NewHost(new VirtualWindowManager());
         var backend = host.GpuBackend;
         Assert.Null(backend.GetGRContext());
 
@@ -68,7 +70,7 @@ public class CoreTests
     [Fact]
     public void FirstScaleWaitsForLogicalSizeAndIgnoresNonPositiveValues()
     {
-        var host = new VirtualWindowHostProvider(new TorlerelAppConfig(), new VirtualWindowManager(), new InvokeService(), new SkiaBackend());
+        var host = NewHost(new VirtualWindowManager());
         var reported = new List<ContentScaleChangedEventArgs>();
         host.ContentScaleChanged += (_, e) => reported.Add(e);
         host.HandlePhysicalSizeChanged(300, 500);
@@ -86,7 +88,6 @@ public class CoreTests
     [Fact]
     public void LoggerWritesDailyFileFromMinLevelAndFlushesOnDispose()
     {
-        var file = Path.Combine(Android.App.Application.Context.FilesDir!.AbsolutePath, "logs", $"Torlerel_{DateTime.Now:yyyyMMdd}.log");
         var mark = Guid.NewGuid().ToString("N");
         var logger = new AndroidLogger(new TorlerelAppConfig { FileLogMinLevel = TorlerelLogLevel.Info });
         ITorlerelLogger log = logger;
@@ -94,17 +95,19 @@ public class CoreTests
         log.Debug(TorlerelLogModule.Platforms, $"{mark} debug");
         log.Info(TorlerelLogModule.Platforms, $"{mark} info");
         log.Error(TorlerelLogModule.Platforms, $"{mark} error", new InvalidOperationException("broken pipe"));
-        Assert.DoesNotContain(mark, Read(file));
+        Assert.DoesNotContain(mark, ReadLog());
 
         logger.Dispose();
-        var text = Read(file);
+        var text = ReadLog();
         Assert.DoesNotContain($"{mark} debug", text);
         Assert.Contains($"[INFO][Platforms] {mark} info", text);
         Assert.Contains($"[ERROR][Platforms] {mark} error\nSystem.InvalidOperationException: broken pipe", text);
     }
 
-    internal static string Read(string file)
+    // The day's log file in the stand-in's files folder, read while a logger may still hold it open.
+    internal static string ReadLog()
     {
+        var file = Path.Combine(Android.App.Application.Context.FilesDir!.AbsolutePath, "logs", $"Torlerel_{DateTime.Now:yyyyMMdd}.log");
         using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         return reader.ReadToEnd();
     }

@@ -62,8 +62,7 @@ public class InputTests : AppTestBase
 
         var logger = (AndroidLogger)TorlerelApp.Host!.Services.GetService(typeof(ITorlerelLogger))!;
         logger.Dispose();
-        var file = Path.Combine(Application.Context.FilesDir!.AbsolutePath, "logs", $"Torlerel_{DateTime.Now:yyyyMMdd}.log");
-        Assert.Contains("[TOUCH-ANDROID] 触摸处理异常\nSystem.InvalidOperationException: handler broke", CoreTests.Read(file));
+        Assert.Contains("[TOUCH-ANDROID] 触摸处理异常\nSystem.InvalidOperationException: handler broke", CoreTests.ReadLog());
     }
 
     [Fact]

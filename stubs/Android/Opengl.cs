@@ -127,7 +127,7 @@ namespace Android.Opengl
                         context = Glx.glXCreateNewContext(display, fbConfig, Glx.RgbaType, 0, 1);
                         changed = true;
                     }
-                    if (changed || created)
+                    if (changed)
                     {
                         var old = pbuffer;
                         pbuffer = Glx.glXCreatePbuffer(display, fbConfig, [Glx.PbufferWidth, width, Glx.PbufferHeight, height, 0]);
