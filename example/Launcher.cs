@@ -29,6 +29,7 @@ public static class Launcher
             catch (Exception ex) { Console.WriteLine($"error: {ex.Message}"); }
         }
         AndroidSystem.Destroy();
+        (TorlerelApp.Host?.Services as IDisposable)?.Dispose();
     }
 
     private static void Run(Activity activity, string[] words, string line)
