@@ -69,9 +69,9 @@ public class VirtualToolTipsProvider : IToolTipsProvider, IDisposable
         // Without a host there is nowhere to draw, so nothing changes and Created is not raised.
         if (window?.Host == null) return;
 
+        // An earlier popup is closed first, so only one is ever shown and subscribed to Render.
+        CloseTips();
         _windowRef = window;
-        // A new popup is made on every call without closing an earlier one, so CloseTips only
-        // detaches the latest.
         _window = new PopLayerControl();
         _window.BackgroundColor = Color.Transparent;
         _window.CornerRadius = CornerRadius.All(6);
@@ -88,6 +88,7 @@ public class VirtualToolTipsProvider : IToolTipsProvider, IDisposable
         // Menus of any other provider type are ignored.
         if (parentMenu is VirtualMenuProvider core)
         {
+            CloseTips();
             _windowRef = core.GetAppWindow();
             ShowTips(_windowRef, x, y);
         }

@@ -507,7 +507,7 @@ public class VirtualWindowHostProvider : IWindowHostProvider, IDisposable
         }
         else
         {
-            imm.HideSoftInputFromWindow(androidSurfaceView.WindowToken, HideSoftInputFlags.None);
+            imm.HideSoftInputFromWindow(androidSurfaceView?.WindowToken, HideSoftInputFlags.None);
         }
     }
     private InputTypes GetVirtualInputTypes(VirtualKeyboardType type) => type switch

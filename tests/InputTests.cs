@@ -127,5 +127,8 @@ public class InputTests : AppTestBase
 
         Host.ShowVirtualKeyboard(false);
         Assert.Null(keyboard.Connection);
+        // Hiding after the surface is released is still safe.
+        AndroidSystem.Destroy();
+        Host.ShowVirtualKeyboard(false);
     }
 }

@@ -155,6 +155,7 @@ public class WindowJobTests : AppTestBase
         tips.Created += (_, _) => created++;
         tips.ShowTips(menu, 30, 60);
         Assert.Equal((new Point(30, 60), Color.Transparent, CornerRadius.All(6)), (window.Shown[^1].Location, window.Shown[^1].BackgroundColor, window.Shown[^1].CornerRadius));
+        tips.ShowTips(menu, 40, 70);
         tips.CloseTips();
         Assert.Single(window.Shown);
 
@@ -164,7 +165,7 @@ public class WindowJobTests : AppTestBase
         tips.Size = new Size(60, 20);
         PixelAt(0, 0);
         Assert.True(renders > 0);
-        Assert.Equal(2, created);
+        Assert.Equal(3, created);
         tips.HideTips();
         tips.CloseTips();
         var before = renders;
