@@ -103,7 +103,7 @@ public class SKGLSurfaceView : GLSurfaceView
                     // for other keys go to VirtualKeyDown.
                     if (@event.UnicodeChar != 0)
                     {
-                        _view.VirtualTextInput?.Invoke(((char)@event!.UnicodeChar).ToString());
+                        _view.VirtualTextInput?.Invoke(((char)@event.UnicodeChar).ToString());
                     }
                     else
                     {
@@ -159,9 +159,9 @@ public class SKGLSurfaceView : GLSurfaceView
     private void InvokeSurfaceSizeChanged(int width, int height) => SurfaceSizeChanged?.Invoke(width, height);
 
     // 设置渲染器的渲染回调
-    internal void SetRenderCallbacks(Action first, Action second)
+    internal void SetRenderCallbacks(Action firstRender, Action frameRender)
     {
-        _renderer.SetRenderCallbacks(first, second);
+        _renderer.SetRenderCallbacks(firstRender, frameRender);
     }
 
     // 视图渲染器

@@ -41,10 +41,10 @@ public abstract class SKGLSurfaceViewRenderer : Java.Lang.Object, GLSurfaceView.
 
     public void Initialize(IInvokeService scheduler) => _scheduler = scheduler;
 
-    public void SetRenderCallbacks(Action first, Action second)
+    public void SetRenderCallbacks(Action firstRender, Action frameRender)
     {
-        _firstRender = first;
-        _frameRender = second;
+        _firstRender = firstRender;
+        _frameRender = frameRender;
     }
 
     public void OnSurfaceCreated(IGL10? gl, EGLConfig? config)
